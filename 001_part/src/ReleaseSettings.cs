@@ -2,10 +2,10 @@ namespace LantaZo;
 
 public static class ReleaseSettings
 {
-    public const string Origin = "https://203.0.113.10";
+    public static readonly string Origin = Environment.GetEnvironmentVariable("LANTAZO_ORIGIN") ?? "https://203.0.113.10";
     public const string AccountOrigin = "https://account.game-vendor.example";
     public const string DownloadOrigin = "https://download.game-vendor.example";
-    public const string PublicKey = """
+    public static readonly string PublicKey = Environment.GetEnvironmentVariable("LANTAZO_PUBLIC_KEY") ?? """
         -----BEGIN PUBLIC KEY-----
         MIIBojANBgkqhkiG9w0BAQEFAAOCAY8AMIIBigKCAYEAnCQws7j3H2Ylv+VCK94K
         clEoXL0m6dqeR0kySB0nfn4R+ZYoOU3Q1QsuTYPEORoX5eu/Ubw9VRGLcUzfchbl
