@@ -79,7 +79,7 @@ public sealed class UpdatesTests : IDisposable
     {
         var updates = Client();
         var tampered = Zip(4, ("LantaZo.Launcher.exe", "launcher"));
-        served[$"/launcher/4.zip"] = Encoding.UTF8.GetBytes(new string('x', (int)tampered.Bytes));
+        served["/launcher/4.zip"] = Encoding.UTF8.GetBytes(new string('x', (int)tampered.Bytes));
         await Assert.ThrowsAsync<CryptographicException>(() => updates.Install(Publish(tampered), "launcher", null, CancellationToken.None));
         Assert.Null(updates.Current("launcher"));
         Assert.False(File.Exists(Path.Combine(root, "launcher", "current.json")));
@@ -114,10 +114,10 @@ public sealed class UpdatesTests : IDisposable
     public void ValidateIndexRefusesCollisionsAndMissingExecutable()
     {
         var release = new Release("game", "1.0.0", 1, new string('0', 64), 1, 1_000, "chunks-v1", $"{Origin}/game/1.index");
-        ChunkFile File(string path) => new(path, new string('a', 64), 1, [new FileChunk(new string('b', 64), 1)]);
-        Updates.ValidateIndex(new ChunkIndex(1, [File("LantaZo.exe"), File("data/a")]), release);
-        Assert.Throws<InvalidDataException>(() => Updates.ValidateIndex(new ChunkIndex(1, [File("LantaZo.exe"), File("data"), File("data/a")]), release));
-        Assert.Throws<InvalidDataException>(() => Updates.ValidateIndex(new ChunkIndex(1, [File("Game.exe")]), release));
+        ChunkFile Entry(string path) => new(path, new string('a', 64), 1, [new FileChunk(new string('b', 64), 1)]);
+        Updates.ValidateIndex(new ChunkIndex(1, [Entry("LantaZo.exe"), Entry("data/a")]), release);
+        Assert.Throws<InvalidDataException>(() => Updates.ValidateIndex(new ChunkIndex(1, [Entry("LantaZo.exe"), Entry("data"), Entry("data/a")]), release));
+        Assert.Throws<InvalidDataException>(() => Updates.ValidateIndex(new ChunkIndex(1, [Entry("Game.exe")]), release));
     }
 
     private sealed class Server(Dictionary<string, byte[]> files) : HttpMessageHandler
