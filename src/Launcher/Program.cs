@@ -7,11 +7,11 @@ internal class Program
             System.Windows.Forms.MessageBox.Show("Test online nie jest jeszcze opublikowany. Ten bootstrap wymaga skonfigurowanego serwera HTTPS i klucza aktualizacji.", "LantaZo");
             return;
         }
-        LantaZo.Updates updates = new LantaZo.Updates(LantaZo.Updates.UserRoot, LantaZo.ReleaseSettings.PublicKey, LantaZo.ReleaseSettings.Origin, null);
+        var updates = new LantaZo.Updates(LantaZo.Updates.UserRoot, LantaZo.ReleaseSettings.PublicKey, LantaZo.ReleaseSettings.Origin);
         try
         {
-            (LantaZo.Release, byte[]) r = await updates.Check("launcher", System.Threading.CancellationToken.None);
-            await updates.Install(r.Item2, "launcher", null, System.Threading.CancellationToken.None);
+            var latest = await updates.Check("launcher", System.Threading.CancellationToken.None);
+            await updates.Install(latest.Envelope, "launcher", null, System.Threading.CancellationToken.None);
         }
         catch { }
         try
