@@ -198,9 +198,9 @@ public sealed class Updates
         foreach (var file in index.Files) if (!await Matches(Path.Combine(destination, file.Path), file.Bytes, file.Sha256, cancel)) { complete = false; break; }
         if (!complete)
         {
-            var missing = index.Files.SelectMany(f => f.Chunks).DistinctBy(c => c.Sha256).ToArray();
-            var bytes = missing.Sum(c => (long)c.Bytes); long done = 0;
-            foreach (var chunk in missing)
+            var chunks = index.Files.SelectMany(f => f.Chunks).DistinctBy(c => c.Sha256).ToArray();
+            var bytes = chunks.Sum(c => (long)c.Bytes); long done = 0;
+            foreach (var chunk in chunks)
             {
                 var path = Path.Combine(cache, chunk.Sha256);
                 if (!await Matches(path, chunk.Bytes, chunk.Sha256, cancel)) await DownloadVerified(new Uri(new Uri(origin), $"/releases/{release.Product}/chunks/{chunk.Sha256}"), path, chunk.Bytes, chunk.Sha256, cancel);
